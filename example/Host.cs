@@ -18,6 +18,7 @@ using UnityEngine;
 public static class Host
 {
     private static readonly Type[] mod = typeof(Worlds).Assembly.GetTypes();
+    // the shaders the game has
     private static readonly Shader rim = new Shader("Terrain/Scaled Planet (RimAerial)"), simple = new Shader("Terrain/Scaled Planet (Simple)"),
         lights = new Shader("EVE/PlanetCityLight");
     private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
@@ -26,23 +27,37 @@ public static class Host
     {
         if (args.Length < 2) { Console.WriteLine("usage: example GAME SAVE [stock] [key=value ...]"); return; }
         CelestialBody home = Build(args[0], args.Contains("stock"));
-        Console.WriteLine("== the game starts");
-        Addons(KSPAddon.Startup.Instantly);
-        Console.WriteLine("== the main menu");
-        Frames(Addons(KSPAddon.Startup.MainMenu));
+        Console.WriteLine("== the game starts, up to its main menu");
+        ToMainMenu();
         Console.WriteLine("== the space centre");
-        ScenarioModule save = Load(args[1]);
-        StartSphere(home);
-        Frames(Addons(KSPAddon.Startup.FlightAndKSC, KSPAddon.Startup.FlightEditorAndKSC).Prepend(save).ToList());
+        var scene = SpaceCentre(home, args[1]);
         Console.WriteLine("== the mod's page");
-        Mod page = Kit.Find("Real Worlds");
-        foreach (var set in args.Skip(2).Where(a => a.Contains('=')).Select(a => a.Split('=')))
-            page.Settings.First(s => s.Key == set[0]).Set(set[1]);
-        page.Draw();
+        foreach (var set in args.Skip(2).Where(a => a.Contains('=')).Select(a => a.Split('='))) Choose(set[0], set[1]);
+        Kit.Find("Real Worlds").Draw();
         Console.WriteLine("== what the game shows");
         Show(home);
-        Save(save);
+        Save((ScenarioModule)scene[0]);
     }
+
+    /// <summary>The game's start: its Instantly classes, then the main menu's.</summary>
+    public static void ToMainMenu()
+    {
+        Addons(KSPAddon.Startup.Instantly);
+        Frames(Addons(KSPAddon.Startup.MainMenu));
+    }
+
+    /// <summary>The space centre: the save is loaded, the home terrain starts, then the scene runs, the mod's scenario first.</summary>
+    public static List<MonoBehaviour> SpaceCentre(CelestialBody home, string save)
+    {
+        var scene = new List<MonoBehaviour> { Load(save) };
+        StartSphere(home);
+        scene.AddRange(Addons(KSPAddon.Startup.FlightAndKSC, KSPAddon.Startup.FlightEditorAndKSC));
+        Frames(scene);
+        return scene;
+    }
+
+    /// <summary>A setting of the mod's page, set as the player does there.</summary>
+    public static void Choose(string key, string value) { Kit.Find("Real Worlds").Settings.First(s => s.Key == key).Set(value); }
 
     /// <summary>The game on its folder: the home world (Earth, or Kerbin's size without the real worlds' configs) with its cities, Jool and Saturn.</summary>
     public static CelestialBody Build(string game, bool stock)
@@ -179,7 +194,7 @@ public static class Host
     /// Loads the save as the game does, from its plain stand-in file of "name = value" lines: UT, a VESSEL line with
     /// each craft's type, and the mod's scenario's values; no file is a new game. The scenario is made and loaded.
     /// </summary>
-    public static ScenarioModule Load(string save)
+    private static ScenarioModule Load(string save)
     {
         HighLogic.SaveFolder = save;
         HighLogic.CurrentGame = new Game();

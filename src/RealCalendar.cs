@@ -28,14 +28,12 @@ namespace RealWorlds {
             // The clamp keeps AddSeconds inside the DateTime range of years 1 to 9999, roughly 100
             // AD to 9900 AD. NaN and infinity can't be clamped, so they map to J2000 above.
             ut = Max(-6e10, Min(250e9, ut));
-            // This is a first UTC estimate that assumes TAI-UTC is 32 (64.184 = 32.184 + 32). It
-            // is used only to choose the leap-second offset.
-            DateTime tt = J2000.AddSeconds(ut - 64.184);
             int tmu = 32;
             // The table is in ascending order, so the last entry at or before the date wins. Any
-            // date before the first entry keeps 32.
+            // date before the first entry keeps 32. Each entry's date is compared with the UTC that
+            // the entry's own offset gives, so the seconds just before a leap are not taken as after it.
             for (int i = 0; i < leapFrom.Length; i++)
-                if (tt >= leapFrom[i])
+                if (J2000.AddSeconds(ut - 32.184 - taiMinusUtc[i]) >= leapFrom[i])
                     tmu = taiMinusUtc[i];
 
             return J2000.AddSeconds(ut - 32.184 - tmu);

@@ -356,7 +356,7 @@ public class PQSCity2 : MonoBehaviour
     public Vector3 up = Vector3.up;
     public PQS sphere;
     public LaunchSite launchSite;
-    private bool positioningCompleted = true;
+    private bool positioningCompleted = true; // the mod reaches it, and Reset, through reflection
 
     /// <summary>The city is to be positioned afresh.</summary>
     private void Reset() { positioningCompleted = false; }
@@ -399,7 +399,7 @@ namespace CommNet
         public string displaynodeName;
         public Transform nodeTransform;
         private CommNode comm;
-        private double lat, lon, alt;
+        private double lat, lon, alt; // the mod writes these through reflection
 
         /// <summary>The network makes the station's node as it starts.</summary>
         private void Start() { comm = new CommNode { displayName = displaynodeName }; }

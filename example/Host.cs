@@ -203,7 +203,8 @@ public static class Host
         if (File.Exists(SaveFile))
             foreach (var line in File.ReadAllLines(SaveFile).Where(l => l.Contains(" = ")))
             {
-                string name = line.Substring(0, line.IndexOf(" = ")), value = line.Substring(line.IndexOf(" = ") + 3);
+                int at = line.IndexOf(" = ");
+                string name = line.Substring(0, at), value = line.Substring(at + 3);
                 if (name == "UT") Planetarium.SetUniversalTime(double.Parse(value, CultureInfo.InvariantCulture));
                 else if (name == "VESSEL") HighLogic.CurrentGame.flightState.protoVessels.Add(new ProtoVessel { vesselType = (VesselType)Enum.Parse(typeof(VesselType), value) });
                 else node.SetValue(name, value, true);

@@ -107,7 +107,8 @@ namespace Keystone
 
         internal Toggle(Mod mod, string key, string label, bool value, string description) : base(mod, key, label, description)
         {
-            this.value = Kept != null ? bool.Parse(Kept) : value;
+            string kept = Kept;
+            this.value = kept != null ? bool.Parse(kept) : value;
         }
 
         public bool Value
@@ -129,7 +130,8 @@ namespace Keystone
         internal Choice(Mod mod, string key, string label, int value, string[] names, string description) : base(mod, key, label, description)
         {
             Names = names;
-            this.value = Kept != null ? int.Parse(Kept) : value;
+            string kept = Kept;
+            this.value = kept != null ? int.Parse(kept) : value;
         }
 
         public int Value

@@ -79,10 +79,10 @@ namespace RealWorlds {
         string compact;
 
         public string PrintDateCompact(double time, bool includeTime, bool includeSeconds = false) {
-            double at = Floor(time);
-            // The cached string is reused while the time stays within the same whole second and
-            // the flags match. NaN in compactAt never equals anything, so the first call always
-            // formats.
+            double at = Floor(time - 32.184);
+            // The cached string is reused while the time stays within the same whole UTC second (UTC
+            // is ut less 32.184 s and whole leap seconds) and the flags match. NaN in compactAt never
+            // equals anything, so the first call always formats.
             if(at == compactAt && includeTime == compactTime && includeSeconds == compactSeconds && compact != null)
                 return compact;
 

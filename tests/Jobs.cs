@@ -75,6 +75,8 @@ public class RealDates : Start
         Assert.IsType<RealCalendar>(f);
         Assert.Equal("13 Dec 2026, 15:56:21 UTC", f.PrintDate(RealCalendar.UtOf(new DateTime(2026, 12, 13, 15, 56, 21)), true, true));
         Assert.Equal("1 Jan 2000, 11:58:55 UTC", f.PrintDate(0, true, true));
+        Assert.Equal("2000-01-01 11:58:55", f.PrintDateCompact(0.1, true, true));
+        Assert.Equal("2000-01-01 11:58:56", f.PrintDateCompact(0.5, true, true));
         Assert.Equal("1 Year, 35 Days, 0 Hours, 0 Minutes, 0 Seconds", f.PrintTimeLong(400 * 86400.0));
         Assert.True(GameSettings.KERBIN_TIME);
 

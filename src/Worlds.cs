@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Reflection;
 using HarmonyLib;
 using Keystone;
 using UnityEngine;
@@ -91,23 +92,23 @@ namespace RealWorlds
             {"KSC", "Earth: KSC"}
         };
         private static bool named;
-        private static readonly System.Reflection.MethodInfo reset = typeof(PQSCity2).GetMethod("Reset",
-            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic,
-            null, System.Type.EmptyTypes, null);
-        private static readonly System.Reflection.MethodInfo fullHeight = typeof(PQS).GetMethod("GetSurfaceHeight",
-            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic,
+        private static readonly MethodInfo reset = typeof(PQSCity2).GetMethod("Reset",
+            BindingFlags.Instance | BindingFlags.NonPublic,
+            null, Type.EmptyTypes, null);
+        private static readonly MethodInfo fullHeight = typeof(PQS).GetMethod("GetSurfaceHeight",
+            BindingFlags.Instance | BindingFlags.NonPublic,
             null, new[] {typeof(Vector3d), typeof(bool)}, null);
-        private static readonly System.Reflection.FieldInfo completed = typeof(PQSCity2).GetField("positioningCompleted",
-            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        private static readonly FieldInfo completed = typeof(PQSCity2).GetField("positioningCompleted",
+            BindingFlags.Instance | BindingFlags.NonPublic);
         // a ground station's place and its network node, kept in its private fields
-        private static readonly System.Reflection.FieldInfo homeLat = typeof(CommNet.CommNetHome).GetField("lat",
-            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-        private static readonly System.Reflection.FieldInfo homeLon = typeof(CommNet.CommNetHome).GetField("lon",
-            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-        private static readonly System.Reflection.FieldInfo homeAlt = typeof(CommNet.CommNetHome).GetField("alt",
-            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-        private static readonly System.Reflection.FieldInfo homeComm = typeof(CommNet.CommNetHome).GetField("comm",
-            System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+        private static readonly FieldInfo homeLat = typeof(CommNet.CommNetHome).GetField("lat",
+            BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly FieldInfo homeLon = typeof(CommNet.CommNetHome).GetField("lon",
+            BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly FieldInfo homeAlt = typeof(CommNet.CommNetHome).GetField("alt",
+            BindingFlags.Instance | BindingFlags.NonPublic);
+        private static readonly FieldInfo homeComm = typeof(CommNet.CommNetHome).GetField("comm",
+            BindingFlags.Instance | BindingFlags.NonPublic);
 
         internal static void Move()
         {
@@ -336,16 +337,16 @@ namespace RealWorlds
         {
             // On Windows the bundle path is left as KSPTextureLoader has it.
             if (Application.platform == RuntimePlatform.WindowsPlayer) return;
-            System.Type d = HarmonyLib.AccessTools.TypeByName("KSPTextureLoader.Format.DDSLoader");
+            Type d = AccessTools.TypeByName("KSPTextureLoader.Format.DDSLoader");
             if (d == null) return;
-            System.Reflection.MethodInfo via = HarmonyLib.AccessTools.Method(d, "ShouldLoadViaBundle");
+            MethodInfo via = AccessTools.Method(d, "ShouldLoadViaBundle");
             if (via == null || via.ReturnType != typeof(bool))
             {
                 Debug.Log("[RealWorlds] this KSPTextureLoader has no ShouldLoadViaBundle: its compressed textures are loaded as it chooses (on a Mac they may draw black)");
                 return;
             }
-            new HarmonyLib.Harmony("RealWorlds.TextureFix").Patch(via,
-                prefix: new HarmonyLib.HarmonyMethod(typeof(TextureFix), nameof(NotViaBundle)));
+            new Harmony("RealWorlds.TextureFix").Patch(via,
+                prefix: new HarmonyMethod(typeof(TextureFix), nameof(NotViaBundle)));
             Debug.Log("[RealWorlds] KSPTextureLoader makes compressed textures directly here (its asset-bundle way leaves them black off Windows)");
         }
 
@@ -387,7 +388,7 @@ namespace RealWorlds
     [KSPAddon(KSPAddon.Startup.FlightEditorAndKSC, false)]
     public sealed class WorldsInScene : MonoBehaviour
     {
-        private System.Collections.IEnumerator Start()
+        private IEnumerator Start()
         {
             // Warp and Today run before the real-worlds check, so the stock rates are written back
             // when the worlds are not the real ones.
@@ -469,7 +470,7 @@ namespace RealWorlds
             // Space objects, such as asteroids, appear on their own in a new game, so they do not
             // mark it as played.
             if (all != null) foreach (ProtoVessel pv in all) if (pv.vesselType != VesselType.SpaceObject) return;
-            double ut = RealCalendar.UtOf(System.DateTime.UtcNow);
+            double ut = RealCalendar.UtOf(DateTime.UtcNow);
             Planetarium.SetUniversalTime(ut);
             Debug.Log("[Real Worlds] a new game: its clock set to today, " + RealCalendar.Date(ut, true, false));
         }
@@ -594,9 +595,9 @@ namespace RealWorlds
 
         private static void Readout()
         {
-            if (!Real) { GUILayout.Label("The worlds are not the real ones (Kopernicus or Real Worlds' configs are missing): nothing is changed.", Array.Empty<GUILayoutOption>()); return; }
-            GUILayout.Label("Today in the game: " + RealCalendar.Date(Planetarium.GetUniversalTime(), true, true), Array.Empty<GUILayoutOption>());
-            if (centre != null) GUILayout.Label(Centre.Said(centre.Value), Array.Empty<GUILayoutOption>());
+            if (!Real) { GUILayout.Label("The worlds are not the real ones (Kopernicus or Real Worlds' configs are missing): nothing is changed."); return; }
+            GUILayout.Label("Today in the game: " + RealCalendar.Date(Planetarium.GetUniversalTime(), true, true));
+            if (centre != null) GUILayout.Label(Centre.Said(centre.Value));
         }
     }
 }

@@ -48,7 +48,7 @@ namespace RealWorlds
         {
             // The third argument adds the value when the node lacks it; once written, OnLoad never
             // warns for this save again.
-            if (Worlds.Real) node.SetValue(Mark, "Real Worlds 0.2.0", true);
+            if (Worlds.Real) node.SetValue(Mark, "Real Worlds " + Worlds.Version, true);
         }
 
         private void Start()

@@ -116,8 +116,8 @@ namespace RealWorlds
             PQS pqs = body?.pqsController;
             if (pqs == null) return;
             if (!named) Words();
-            Dictionary<string, Stock> files = new Dictionary<string, Stock>();
-            foreach (Stock f in stock) files[f.Name] = f;
+            Dictionary<string, Stock> stockPlaces = new Dictionary<string, Stock>();
+            foreach (Stock f in stock) stockPlaces[f.Name] = f;
             Dictionary<string, Real> real = new Dictionary<string, Real>();
             foreach (Real r in sites) real[r.Name] = r;
             int moved = 0;
@@ -126,24 +126,24 @@ namespace RealWorlds
             {
                 double lat, lon;
                 double? rotation = null;
-                if (real.TryGetValue(city.name, out Real sp))
+                if (real.TryGetValue(city.name, out Real site))
                 {
-                    lat = sp.Lat;
-                    lon = sp.Lon;
-                    rotation = sp.Rotation;
+                    lat = site.Lat;
+                    lon = site.Lon;
+                    rotation = site.Rotation;
                 }
-                else if (files.TryGetValue(city.name, out Stock offset) && offset.Site != null
-                    && files.TryGetValue(offset.Site, out Stock of) && real.TryGetValue(offset.Site, out Real where))
+                else if (stockPlaces.TryGetValue(city.name, out Stock dressing) && dressing.Site != null
+                    && stockPlaces.TryGetValue(dressing.Site, out Stock stockSite) && real.TryGetValue(dressing.Site, out Real where))
                 {
                     // set dressing keeps its offset from its site, in metres on stock Kerbin
-                    double north = (offset.Lat - of.Lat) * Math.PI / 180 * KerbinRadius;
+                    double north = (dressing.Lat - stockSite.Lat) * Math.PI / 180 * KerbinRadius;
                     // The east offset is measured along the stock site's circle of latitude, so it
-                    // is scaled by the cosine of the stock latitude. Line 141 then divides by the
+                    // is scaled by the cosine of the stock latitude. The longitude below divides by the
                     // cosine of the real latitude. For example, Woomerang_GroundObjects sits
                     // 0.00999424° east of its site at 45.29°: that is 0.00999424 × π/180 × 600000
                     // × cos 45.29° ≈ 73.6 m. At Woomera (−30.97°, cos ≈ 0.857) on a 6,371 km
                     // radius, the same 73.6 m becomes about 0.00077°.
-                    double east = (offset.Lon - of.Lon) * Math.PI / 180 * KerbinRadius * Math.Cos(of.Lat * Math.PI / 180);
+                    double east = (dressing.Lon - stockSite.Lon) * Math.PI / 180 * KerbinRadius * Math.Cos(stockSite.Lat * Math.PI / 180);
                     // The north offset in metres is turned back into degrees on the home world's
                     // own radius. The buildings keep their distance in metres, not in degrees.
                     lat = where.Lat + north / body.Radius * 180 / Math.PI;
@@ -211,13 +211,13 @@ namespace RealWorlds
             // These take the Y axis as the pole and Atan2(z, x) as the longitude, matching Place's
             // zero-rotation frame. The difference is wrapped into −180..180, so −179.9 against
             // 179.9 counts as 0.2° apart.
-            double dlat = Math.Asin(where.y) * 180 / Math.PI;
+            double cityLat = Math.Asin(where.y) * 180 / Math.PI;
             double dlon = Math.Atan2(where.z, where.x) * 180 / Math.PI - lon;
             if (dlon > 180) dlon -= 360;
             else if (dlon < -180) dlon += 360;
             // 1e-3° is about 110 m of latitude on a 6,371 km radius. Anything closer counts as
             // already standing.
-            return Math.Abs(dlat - lat) < 1e-3 && Math.Abs(dlon) < 1e-3;
+            return Math.Abs(cityLat - lat) < 1e-3 && Math.Abs(dlon) < 1e-3;
         }
 
         // stands the city at its latitude, longitude and height, as the game does when it positions it
@@ -518,9 +518,8 @@ namespace RealWorlds
             // Without either, Jool's far look is left as it is.
             Shader plain = Shader.Find("Terrain/Scaled Planet (Simple)") ?? (steal != null ? steal.shader : null);
             if (plain == null) return;
-            // The renderer hands back a copy, so the changed array must be assigned back on line
-            // 456.
-            Material[] mats = r.sharedMaterials; // the array its renderer hands back is a copy
+            // The renderer hands back a copy, so the changed array must be assigned back below.
+            Material[] mats = r.sharedMaterials;
             Material theirs = mats[0];
             Material far = new Material(plain);
             far.name = "Jupiter (Real Worlds)";

@@ -139,6 +139,6 @@ namespace RealWorlds {
         public string PrintDateDeltaCompact(double time, bool includeTime, bool includeSeconds, bool useAbs)
             => Earth(() => Stock.PrintDateDeltaCompact(time, includeTime, includeSeconds, useAbs));
         public string PrintDateDeltaCompact(double time, bool includeTime, bool includeSeconds, bool useAbs, int interestedPlaces)
-            => Earth(() => Stock. PrintDateDeltaCompact(time, includeTime, includeSeconds, useAbs, interestedPlaces));
+            => Earth(() => Stock.PrintDateDeltaCompact(time, includeTime, includeSeconds, useAbs, interestedPlaces));
     }
 }

@@ -573,8 +573,7 @@ namespace RealWorlds
         {
             float[] t = b.timeWarpAltitudeLimits;
             if (t == null || t.Length != rates.Length) return;
-            float[] measure, made;
-            measure = madeFor.TryGetValue(b.bodyName, out made) ? made : stockRates;
+            float[] measure = madeFor.TryGetValue(b.bodyName, out float[] made) ? made : stockRates;
             // This compares references. stockRates and fastRates are the only arrays ever passed,
             // so the same array means the limits are already made for these rates.
             if (measure == rates) return;
